@@ -79,7 +79,7 @@ internal static class Program
         // restart or a background launch, and never again once the user has declined.
         if (!reinicioAtualizacao && !segundoPlano && firewall is { Recusado: false } && !FirewallServico.AcessoLiberado(portas.Obter()))
         {
-            if (FirewallDialogo.Perguntar(recomendado: true))
+            if (FirewallDialogo.Perguntar(primeiraVez: true))
             {
                 avisoInicial = FirewallDialogo.Resultado(firewall.SolicitarLiberacao());
             }

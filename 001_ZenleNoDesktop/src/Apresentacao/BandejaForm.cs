@@ -156,7 +156,7 @@ public sealed class BandejaForm : Form
             case RuntimeState.Ready:
                 Balao(Textos.Get("Bandeja_TudoPronto"), ToolTipIcon.Info);
                 break;
-            case RuntimeState.Failed:
+            case RuntimeState.Error:
                 Balao(status.Message ?? Textos.Get("Bandeja_FalhaComponentes"), ToolTipIcon.Error);
                 break;
         }
@@ -166,7 +166,7 @@ public sealed class BandejaForm : Form
         _icone.Text = status.State switch
         {
             RuntimeState.Downloading => "VALVAFEN Decompose — " + Textos.Get("Bandeja_IconeBaixando"),
-            RuntimeState.Installing => "VALVAFEN Decompose — " + Textos.Get("Bandeja_IconeInstalando"),
+            RuntimeState.Extracting => "VALVAFEN Decompose — " + Textos.Get("Bandeja_IconeInstalando"),
             _ => Titulo,
         };
     });

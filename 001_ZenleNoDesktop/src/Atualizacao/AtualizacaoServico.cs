@@ -81,7 +81,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         _pacote = new Lazy<IPacoteAtualizacao>(() => (fabricaPacote ?? (feed => new PacoteAtualizacaoVelopack(feed)))(urlFeed));
         _tentativas = new AtualizacaoTentativaServico(diretorioDados);
         // Placeholder version until Iniciar reads the real one from the package.
-        _status = new UpdateStatus(UpdateState.Ocioso, ServerOptions.DefaultVersion);
+        _status = new UpdateStatus(UpdateState.Idle, ServerOptions.DefaultVersion);
     }
 
     public string UrlFeed { get; }
@@ -106,7 +106,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
     {
         if (!Habilitado)
         {
-            Definir(new UpdateStatus(UpdateState.Indisponivel, ServerOptions.DefaultVersion, Message: Textos.Get("Atualizacao_SoInstalada")));
+            Definir(new UpdateStatus(UpdateState.NotSupported, ServerOptions.DefaultVersion, Message: Textos.Get("Atualizacao_SoInstalada")));
             LogArquivo.Registrar("Fora de uma instalação Velopack: atualização automática desligada.", Origem);
             return;
         }
@@ -114,7 +114,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         // Safe to force here because Habilitado has already confirmed the package could be
         // created.
         var pacote = _pacote.Value;
-        Definir(new UpdateStatus(UpdateState.Ocioso, pacote.VersaoAtual));
+        Definir(new UpdateStatus(UpdateState.Idle, pacote.VersaoAtual));
 
         // Confirma se a versão que estava indo ao ar funcionou.
         _tentativas.ConfirmarAplicacao(pacote.VersaoAtual);
@@ -189,7 +189,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
             LogArquivo.Registrar("Verificação ignorada: outro processo está atualizando a instalação.", Origem);
             // Keeps the known versions from the current status and clears only the progress
             // fields.
-            Definir(GetStatus() with { State = UpdateState.Ocioso, Message = null, Percent = null });
+            Definir(GetStatus() with { State = UpdateState.Idle, Message = null, Percent = null });
             if (usuario)
             {
                 Notificar(Textos.Get("Atualizacao_OutraEmAndamento"));
@@ -198,7 +198,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         catch (Exception excecao)
         {
             LogArquivo.Registrar(excecao, Origem);
-            Definir(GetStatus() with { State = UpdateState.Falha, Percent = null, Message = Textos.Format("Atualizacao_FalhaAtualizar", excecao.Message) });
+            Definir(GetStatus() with { State = UpdateState.Error, Percent = null, Message = Textos.Format("Atualizacao_FalhaAtualizar", excecao.Message) });
             if (usuario)
             {
                 Notificar(Textos.Format("Atualizacao_FalhaAtualizar", excecao.Message));
@@ -236,7 +236,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         var pacote = _pacote.Value;
 
         LogArquivo.Registrar($"Verificando atualizações em {UrlFeed} (versão atual {pacote.VersaoAtual}).", Origem);
-        Definir(new UpdateStatus(UpdateState.Verificando, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_Verificando")));
+        Definir(new UpdateStatus(UpdateState.Checking, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_Verificando")));
 
         var consulta = pacote.VerificarAsync();
         // Gives up waiting after PrazoVerificacao, but the query itself is not cancelled and may
@@ -244,7 +244,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         if (await Task.WhenAny(consulta, Task.Delay(PrazoVerificacao)).ConfigureAwait(false) != consulta)
         {
             LogArquivo.Registrar($"A consulta ao feed não respondeu em {PrazoVerificacao.TotalSeconds:0}s.", Origem);
-            Definir(new UpdateStatus(UpdateState.Falha, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_SemResposta")));
+            Definir(new UpdateStatus(UpdateState.Error, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_SemResposta")));
             if (usuario)
             {
                 Notificar(Textos.Get("Atualizacao_SemResposta"));
@@ -258,7 +258,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         if (atualizacao is null)
         {
             LogArquivo.Registrar("Nenhuma atualização disponível.", Origem);
-            Definir(new UpdateStatus(UpdateState.EmDia, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_JaRecente")));
+            Definir(new UpdateStatus(UpdateState.UpToDate, pacote.VersaoAtual, Message: Textos.Get("Atualizacao_JaRecente")));
             if (usuario)
             {
                 Notificar(Textos.Get("Atualizacao_JaAtualizado"));
@@ -275,12 +275,12 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         {
             var motivo = Textos.Format("Atualizacao_Suspensa", versao, _tentativas.TentativasDe(versao));
             LogArquivo.Registrar(motivo, Origem);
-            Definir(new UpdateStatus(UpdateState.Falha, pacote.VersaoAtual, versao, Message: motivo));
+            Definir(new UpdateStatus(UpdateState.Error, pacote.VersaoAtual, versao, Message: motivo));
             return;
         }
 
         LogArquivo.Registrar($"Nova versão encontrada: {versao}. Baixando.", Origem);
-        Definir(new UpdateStatus(UpdateState.Baixando, pacote.VersaoAtual, versao, 0, Textos.Format("Atualizacao_BaixandoVersao", versao)));
+        Definir(new UpdateStatus(UpdateState.Downloading, pacote.VersaoAtual, versao, 0, Textos.Format("Atualizacao_BaixandoVersao", versao)));
         if (usuario)
         {
             Notificar(Textos.Format("Atualizacao_BaixandoVersao", versao));
@@ -294,14 +294,14 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
             // The progress callback can run off this thread; Definir takes the lock, so each
             // report is stored atomically.
             await pacote.BaixarAsync(atualizacao, p =>
-                Definir(new UpdateStatus(UpdateState.Baixando, pacote.VersaoAtual, versao, p, Textos.Format("Atualizacao_BaixandoVersaoPct", versao, p))),
+                Definir(new UpdateStatus(UpdateState.Downloading, pacote.VersaoAtual, versao, p, Textos.Format("Atualizacao_BaixandoVersaoPct", versao, p))),
                 prazo.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (prazo.IsCancellationRequested)
         {
             // Cancelado pelo prazo do download.
             LogArquivo.Registrar($"O download da versão {versao} não terminou em {PrazoDownload.TotalMinutes:0} min. Cancelado.", Origem);
-            Definir(new UpdateStatus(UpdateState.Falha, pacote.VersaoAtual, versao, Message: Textos.Get("Atualizacao_DemorouDemais")));
+            Definir(new UpdateStatus(UpdateState.Error, pacote.VersaoAtual, versao, Message: Textos.Get("Atualizacao_DemorouDemais")));
             return;
         }
 
@@ -314,7 +314,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
             _baixada = atualizacao;
         }
 
-        Definir(new UpdateStatus(UpdateState.Pronta, pacote.VersaoAtual, versao, 100, Textos.Format("Atualizacao_Pronta", versao)));
+        Definir(new UpdateStatus(UpdateState.ReadyToApply, pacote.VersaoAtual, versao, 100, Textos.Format("Atualizacao_Pronta", versao)));
         TentarAplicar(usuario);
     }
 
@@ -343,7 +343,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
                 var versao = atualizacao.TargetFullRelease.Version.ToString();
                 // Written directly because the lock is already held; Definir would try to take it
                 // again.
-                _status = _status with { State = UpdateState.Pronta, AvailableVersion = versao, Message = Textos.Format("Atualizacao_Adiada", versao) };
+                _status = _status with { State = UpdateState.ReadyToApply, AvailableVersion = versao, Message = Textos.Format("Atualizacao_Adiada", versao) };
 
                 // Only one deferral timer exists; later busy calls just refresh the message.
                 if (_adiamento is null)
@@ -377,7 +377,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
         try
         {
             LogArquivo.Registrar($"Aplicando a versão {versao} e reiniciando.", Origem);
-            Definir(new UpdateStatus(UpdateState.Instalando, pacote.VersaoAtual, versao, Message: Textos.Get("Atualizacao_Instalando")));
+            Definir(new UpdateStatus(UpdateState.Applying, pacote.VersaoAtual, versao, Message: Textos.Get("Atualizacao_Instalando")));
 
             // Counted before scheduling, so a version that crashes on startup still adds to its
             // count toward suspension.
@@ -395,7 +395,7 @@ public sealed class AtualizacaoServico : IUpdateStatusProvider, IDisposable
                 _aplicando = false;
             }
 
-            Definir(new UpdateStatus(UpdateState.Falha, pacote.VersaoAtual, versao, Message: Textos.Format("Atualizacao_FalhaInstalar", excecao.Message)));
+            Definir(new UpdateStatus(UpdateState.Error, pacote.VersaoAtual, versao, Message: Textos.Format("Atualizacao_FalhaInstalar", excecao.Message)));
             return;
         }
 

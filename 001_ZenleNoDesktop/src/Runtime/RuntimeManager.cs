@@ -57,8 +57,8 @@ namespace ZenleNo.Desktop.Runtime
             _http.Timeout = Timeout.InfiniteTimeSpan;
             _http.DefaultRequestHeaders.UserAgent.ParseAdd($"ZenleNo/{ServerOptions.DefaultVersion}");
             _status = Instalado
-                ? new RuntimeStatus(RuntimeState.Pronto)
-                : new RuntimeStatus(RuntimeState.NotInstalled, SemDownload: true);
+                ? new RuntimeStatus(RuntimeState.Ready)
+                : new RuntimeStatus(RuntimeState.NotInstalled, CanDownload: true);
         }
 
         /// <summary>Pasta dos runtimes (…\runtime).</summary>
@@ -95,7 +95,7 @@ namespace ZenleNo.Desktop.Runtime
             {
                 // After Dispose, new downloads are refused, because the shared token is already
                 // cancelled.
-                if (_status.State == RuntimeState.Pronto || _encerramento.IsCancellationRequested)
+                if (_status.State == RuntimeState.Ready || _encerramento.IsCancellationRequested)
                     return;
                 // Já tem tentativa viva: pular a espera de retentativa pelo botão em vez de empilhar uma nova.
                 if (_tarefa is { IsCompleted: false })
@@ -135,14 +135,14 @@ namespace ZenleNo.Desktop.Runtime
 
             Extrair(cancelamento); // marcador + move
             LimparOutrasVersoes();
-            Definir(new RuntimeStatus(RuntimeState.Pronto), true);
+            Definir(new RuntimeStatus(RuntimeState.Ready), true);
             LogArquivo.Registrar($"Runtime {_versao} instalado em {DiretorioVersao}.", Origem);
             RuntimePronto?.Invoke(DiretorioVersao);
         }
 
         private async Task<Manifesto> LerManifestoAsync(CancellationToken cancelamento)
         {
-            Definir(new RuntimeStatus(RuntimeState.Downloading, 0, Progresso: Textos.Get("Runtime_ConsultandoServidor")), true);
+            Definir(new RuntimeStatus(RuntimeState.Downloading, 0, Message: Textos.Get("Runtime_ConsultandoServidor")), true);
             // Prazo próprio: ler o manifesto buferiza, então o vigia de sem-dados não o protege e a
             // tentativa ficaria presa para sempre numa conexão aberta que não responde.
             using var prazo = CancellationTokenSource.CreateLinkedTokenSource(cancelamento);

@@ -9,5 +9,6 @@ public enum RuntimeState
     Downloading,
     Extracting,
     Ready,
-    Error
+    Error,
+    RuntimeMissing
 }

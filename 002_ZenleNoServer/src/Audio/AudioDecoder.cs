@@ -5,15 +5,6 @@ using NAudio.Wave.SampleProviders;
 
 namespace ZenleNo.Server.Audio;
 
-/// <summary>
-/// Decodes any input Media Foundation understands into WAV, 44100 Hz,
-/// 16-bit stereo.
-/// </summary>
-public interface IAudioDecoder
-{
-    Task DecodeToWavAsync(string inputPath, string outputWavPath, CancellationToken cancellationToken);
-}
-
 public sealed class MediaFoundationAudioDecoder : IAudioDecoder
 {
     /// <summary>

@@ -296,7 +296,7 @@ public sealed class JobService
         return new CatalogDetail(
             job.Id, job.Titulo, job.Artista, job.CreatedAt, job.UpdatedAt, job.Key,
             HasLyrics: doneCifra is not null, stems, emptyStems, job.Origem,
-            LrcContent: doneCifra?.LrcContent,
+            Lrc: doneCifra?.LrcContent,
             Chords: doneCifra is null ? null : ParseChords(doneCifra.ChordsJson),
             StateUpdatedAt: StateUpdatedAt(job, doneCifra?.UpdatedAt),
             Mix: BuildMix(job, stems, emptyStems));
@@ -437,7 +437,7 @@ public sealed class JobService
         return new SongStateResponse(
             job.Id, job.Titulo, job.Artista, job.Key, stems, emptyStems,
             Mix: BuildMix(job, stems, emptyStems),
-            Customized: job.MixJson is not null,
+            Saved: job.MixJson is not null,
             StateUpdatedAt: StateUpdatedAt(job, latestByJob.TryGetValue(job.Id, out var at) ? at : null));
     }
 
@@ -500,7 +500,7 @@ public sealed class JobService
 
         return new CifraJobStatusResponse(
             cifraJob.Id, cifraJob.Status, cifraJob.Progress,
-            LrcContent: done ? cifraJob.LrcContent : null,
+            Lrc: done ? cifraJob.LrcContent : null,
             Chords: done ? ParseChords(cifraJob.ChordsJson) : null,
             Error: error);
     }
