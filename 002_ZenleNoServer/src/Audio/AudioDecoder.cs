@@ -5,6 +5,10 @@ using NAudio.Wave.SampleProviders;
 
 namespace ZenleNo.Server.Audio;
 
+/// <summary>
+/// Decodes any input Media Foundation understands into WAV, 44100 Hz,
+/// 16-bit stereo.
+/// </summary>
 public sealed class MediaFoundationAudioDecoder : IAudioDecoder
 {
     /// <summary>
