@@ -32,27 +32,23 @@ public sealed class ServidorDeTeste : IAsyncDisposable
     public WebApplication App { get; }
     public HttpClient Http { get; }
 
-    public static async Task<ServidorDeTeste> IniciarAsync(string? dados = null, string culture = "pt-BR",
-        Action<WebApplicationBuilder>? configurar = null)
+    public static async Task<ServidorDeTeste> IniciarAsync(string? dados = null, string culture = "pt-BR")
     {
-        var options = NovasOpcoes(dados, culture);
+        var options = new ServerOptions
+        {
+            DataDirectory = dados ?? Directory.CreateTempSubdirectory("zenleno-servidor-").FullName,
+            RuntimePath = Path.Combine(Raiz, "stubs", "runtime"),
+            BindAddress = "127.0.0.1",
+            Port = PortaLivre(),
+            Culture = culture,
+        };
         var app = await ServerHost.StartAsync(options, builder =>
         {
             builder.Logging.ClearProviders();
             builder.Services.AddTransient<IStartupFilter, RemotoFilter>();
-            configurar?.Invoke(builder);
         });
         return new ServidorDeTeste(options, app);
     }
-
-    public static ServerOptions NovasOpcoes(string? dados = null, string culture = "pt-BR") => new()
-    {
-        DataDirectory = dados ?? Directory.CreateTempSubdirectory("zenleno-servidor-").FullName,
-        RuntimePath = Path.Combine(Raiz, "stubs", "runtime"),
-        BindAddress = "127.0.0.1",
-        Port = PortaLivre(),
-        Culture = culture,
-    };
 
     public static int PortaLivre()
     {
