@@ -209,10 +209,12 @@ namespace ZenleNo.Desktop.Runtime
 
             Definir(new RuntimeStatus(RuntimeState.Downloading, 100, jaBaixado, manifesto.Size,
                 Textos.Get("Runtime_Conferindo")), false);
-            await using var arquivo = new FileStream(CaminhoParcial, FileMode.Open, FileAccess.Read, FileShare.Read, TamanhoBuffer, useAsync: true);
             // The hash covers the whole .partial, including bytes from earlier runs. So a bad
             // resume is caught here, the file is deleted, and the next attempt starts from zero.
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(arquivo, cancelamento));
+            // The stream is closed before the delete or move, which Windows refuses on an open file.
+            string hash;
+            await using (var arquivo = new FileStream(CaminhoParcial, FileMode.Open, FileAccess.Read, FileShare.Read, TamanhoBuffer, useAsync: true))
+                hash = Convert.ToHexString(await SHA256.HashDataAsync(arquivo, cancelamento));
             if (!string.Equals(hash, manifesto.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(CaminhoParcial);
