@@ -75,7 +75,10 @@ public sealed class JobQueue : BackgroundService
         }
         if (running is null) return;
 
-        await running.Cancellation.CancelAsync();
+        // The worker may finish and dispose the source between the lookup above and this call;
+        // the job has then already stopped and there is nothing left to cancel.
+        try { await running.Cancellation.CancelAsync(); }
+        catch (ObjectDisposedException) { return; }
         // The wait is capped at 15 s so a worker that ignores cancellation cannot hang the caller;
         // the job may still be running when this returns.
         await Task.WhenAny(running.Finished.Task, Task.Delay(TimeSpan.FromSeconds(15)));
