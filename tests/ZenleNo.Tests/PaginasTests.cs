@@ -129,7 +129,7 @@ public class PaginasTests(ServidorFixture fixture) : IClassFixture<ServidorFixtu
         };
         var chaves = new HashSet<string>(FrontText.ErrorCodeList.Select(c => "Erro_" + c)
             .Concat(["Stem_vocals", "Stem_drums", "Stem_bass", "Stem_guitar", "Stem_piano", "Stem_other", "Origem_PC", "Origem_Celular"]));
-        foreach (var pasta in new[] { "001_ZenleNoDesktop/src", "002_ZenleNoServer/src" })
+        foreach (var pasta in new[] { "src/ZenleNo.Desktop", "src/ZenleNo.Server" })
             foreach (var (filtro, regexes) in padroes)
                 foreach (var arquivo in Directory.EnumerateFiles(Path.Combine(ServidorDeTeste.Raiz, pasta), filtro, SearchOption.AllDirectories)
                              .Where(a => !a.Contains("/bin/") && !a.Contains("/obj/") && !a.EndsWith(".g.cs")))
