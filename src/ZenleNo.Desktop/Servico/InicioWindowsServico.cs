@@ -9,7 +9,6 @@ namespace ZenleNo.Desktop.Servico;
 // sem assistente de instalação,//
 // sem elevação, desliga num    //
 // clique sem resquício)        //
-//Id2026-08-13Cd                //
 //////////////////////////////////
 public static class InicioWindowsServico
 {
@@ -56,7 +55,6 @@ public static class InicioWindowsServico
 	//no EXE antigo //
 	//depois da     //
 	//atualização   //
-	//Id2026-08-13Ce//
 	//////////////////
 	public static void Reconciliar()
 	{

@@ -11,7 +11,6 @@ namespace ZenleNo.Desktop.Servico;
 //Local\ do escopo da sessão, no     //
 //formato do Streaming: a segunda    //
 //chamada devolve false              //
-//Id2026-08-13Ar                     //
 ///////////////////////////////////////
 public sealed class InstanciaUnicaServico : IDisposable
 {
@@ -77,7 +76,6 @@ public sealed class InstanciaUnicaServico : IDisposable
 //Logs em arquivo, 14 dias,          //
 //no padrão do BuscadorDeLeads e do  //
 //Streaming                          //
-//Id2026-08-13Au                     //
 ///////////////////////////////////////
 public static class LogArquivo
 {

@@ -5,7 +5,6 @@ namespace ZenleNo.Desktop.Servico;
 
 ////////////////////////////////////
 //Logger do host, no arquivo local //
-//Id2026-08-13Av                   //
 ////////////////////////////////////
 public sealed class LogArquivoProvider : ILoggerProvider
 {

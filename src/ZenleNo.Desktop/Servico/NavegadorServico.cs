@@ -6,7 +6,6 @@ namespace ZenleNo.Desktop.Servico;
 ////////////////////////////////
 //Abrir o app web no navegador //
 //padrão do usuário            //
-//Id2026-08-13Aw               //
 ////////////////////////////////
 public static class NavegadorServico
 {

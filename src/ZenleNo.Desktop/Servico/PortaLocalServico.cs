@@ -20,7 +20,6 @@ namespace ZenleNo.Desktop.Servico;
 //desktop por adjacência. Faixa no   //
 //firewall: a da instalação (Ativar- //
 //ZenleNo.ps1) e a do 1º Iniciar//
-//Id2026-08-13Ap                     //
 //////////////////////////////////////
 public sealed class PortaLocalServico
 {
@@ -35,12 +34,10 @@ public sealed class PortaLocalServico
 	//Porta máxima que //
 	//o padrão aceita, //
 	//var do PS1 (47809)
-	//Id2026-08-13Au  //
 	////////////////////
 	public static int PortaMaxima => PortaPadrao + TotalPortas - 1;
 
 	//Faixa de firewall do PS1 e das portas TCP - Entrada do primeiro Iniciar
-	//Id2026-08-13Ay
 	public static string FaixaFirewall => $"{PortaPadrao}-{PortaMaxima}";
 
 	public static bool NaFaixa(int porta) => porta >= PortaPadrao && porta <= PortaMaxima;
@@ -67,7 +64,6 @@ public sealed class PortaLocalServico
 	//Só grava quando muda: a cada 3 s os candidatos que dão DesktopSim em 47800
 	//já fazem 4 regravações por minuto para nada. Mesma porta, mesmo formatador
 	//da leitura, então o Equals vale como "mesmo arquivo"
-	//Id2026-08-13As
 	public void RegistrarEfetiva(int porta)
 	{
 		var estado = EstadoJson.Ler<PortaLocalEstado>(Caminho);

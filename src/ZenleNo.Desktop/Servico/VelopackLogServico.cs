@@ -5,7 +5,6 @@ namespace ZenleNo.Desktop.Servico;
 
 ///////////////////////////////////////
 //Logger do Velopack, no arquivo     //
-//Id2026-08-13At                     //
 ///////////////////////////////////////
 public sealed class VelopackLogServico : IVelopackLogger
 {

@@ -12,7 +12,7 @@ namespace ZenleNo.Server.Jobs;
 
 /// <summary>
 /// Process-wide FIFO queue: at most one separation or alignment runs at a
-/// time. Work resumes from the database on startup (Spec section 9).
+/// time. Work resumes from the database on startup.
 /// </summary>
 public sealed class JobQueue : BackgroundService
 {
@@ -34,8 +34,8 @@ public sealed class JobQueue : BackgroundService
         _logger = logger;
     }
 
-    /// <summary>True while anything is queued or running — drives the
-    /// splash-screen status check (Spec section 5.2).</summary>
+    /// <summary>True while anything is queued or running — holds back an update and makes the
+    /// tray ask before exiting.</summary>
     public bool IsBusy
     {
         get { lock (_lock) return _current is not null || _queuedCount > 0; }
