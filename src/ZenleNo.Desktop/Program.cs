@@ -120,7 +120,7 @@ internal static class Program
             if (!reinicioAtualizacao)
             {
                 MessageBox.Show(Textos.Format("Programa_FalhaAoIniciar",
-                        47800, PortaLocalServico.PortaMaxima, LogArquivo.Diretorio),
+                        PortaLocalServico.PortaPadrao, PortaLocalServico.PortaMaxima, LogArquivo.Diretorio),
                     Titulo, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return 1;

@@ -120,10 +120,10 @@ public sealed class FirewallServico
             return ResultadoFirewall.Falhou;
         }
 
-        // The check uses the fixed port 47800 while the rule is created for
+        // The check uses the fixed port PortaLocalServico.PortaPadrao while the rule is created for
         // PortaLocalServico.FaixaFirewall; a change to either side must keep that port inside the
         // range, or every successful elevation comes back as Falhou.
-        if (!AcessoLiberado(47800))
+        if (!AcessoLiberado(PortaLocalServico.PortaPadrao))
         {
             LogArquivo.Registrar("netsh elevado terminou, mas nenhuma regra cobre a porta.", "Firewall");
             return ResultadoFirewall.Falhou;

@@ -44,7 +44,7 @@ public static class ApiEndpoints
 
             return Results.Json(
                 new JobCreatedResponse(job.Id, job.Status, job.Model, job.CreatedAt,
-                    EstimatedWaitSeconds: 90),
+                    EstimatedWaitSeconds: JobService.EstimatedWaitSeconds),
                 ApiJson.Options,
                 statusCode: StatusCodes.Status202Accepted);
         });

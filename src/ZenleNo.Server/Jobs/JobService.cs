@@ -76,7 +76,7 @@ public sealed class JobService
         // The file name's extension wins over the content type, so "song.wav" sent as audio/mpeg
         // is stored as .wav.
         var extension = ResolveExtension(fileName, contentType)
-                        ?? throw new ApiException(400, "INVALID_FILE_FORMAT",
+                        ?? throw new ApiException(StatusCodes.Status400BadRequest, "INVALID_FILE_FORMAT",
                             "Only MP3, M4A and WAV uploads are supported");
         // Path.GetFileName drops any directory part a client sends in the file name.
         var originalName = string.IsNullOrWhiteSpace(fileName) ? "input" + extension : Path.GetFileName(fileName);
@@ -168,11 +168,11 @@ public sealed class JobService
     public async Task<CifraJob> CreateCifraJobAsync(string jobId, string cifraContent, CancellationToken cancellationToken)
     {
         var job = await _db.Jobs.FindAsync(new object[] { jobId }, cancellationToken)
-                  ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+                  ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         // Alignment needs the separated vocals, so cifras are accepted only for finished jobs.
         if (job.Status != "done")
         {
-            throw new ApiException(409, "JOB_NOT_READY", "Job is not finished yet");
+            throw new ApiException(StatusCodes.Status409Conflict, "JOB_NOT_READY", "Job is not finished yet");
         }
 
         var validatedCifra = await ValidateCifraAsync(cifraContent, cancellationToken);
@@ -194,7 +194,7 @@ public sealed class JobService
     public async Task<JobStatusResponse> GetJobStatusAsync(string jobId, CancellationToken cancellationToken)
     {
         var job = await FindJobAsync(jobId, cancellationToken)
-                  ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+                  ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         return ToStatusResponse(job);
     }
 
@@ -213,7 +213,7 @@ public sealed class JobService
         // across jobs.
         if (cifraJob is null || cifraJob.JobId != jobId)
         {
-            throw new ApiException(404, "CIFRA_JOB_NOT_FOUND", "Cifra job not found");
+            throw new ApiException(StatusCodes.Status404NotFound, "CIFRA_JOB_NOT_FOUND", "Cifra job not found");
         }
 
         return ToCifraStatusResponse(cifraJob);
@@ -231,10 +231,10 @@ public sealed class JobService
     public async Task<(string Path, string StemName)> GetStemFileAsync(string jobId, string name, CancellationToken cancellationToken)
     {
         var job = await FindJobAsync(jobId, cancellationToken)
-                  ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+                  ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         if (job.Status != "done")
         {
-            throw new ApiException(409, "JOB_NOT_READY", "Job is not finished yet");
+            throw new ApiException(StatusCodes.Status409Conflict, "JOB_NOT_READY", "Job is not finished yet");
         }
 
         // Accepts both "vocals" and "vocals.wav"; only names in AllowedStems reach the path, which
@@ -242,13 +242,13 @@ public sealed class JobService
         var stemName = name.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
         if (!JobStorage.AllowedStems.Contains(stemName))
         {
-            throw new ApiException(404, "JOB_NOT_FOUND", "Unknown stem name");
+            throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Unknown stem name");
         }
 
         var path = _storage.StemPath(jobId, stemName);
         if (!File.Exists(path))
         {
-            throw new ApiException(404, "JOB_NOT_FOUND", "Stem file not found");
+            throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Stem file not found");
         }
 
         return (path, stemName);
@@ -279,10 +279,10 @@ public sealed class JobService
     /// <summary>Ficha de uma faixa para o app: dados do job, (opcionalmente) a cifra sobreposta e o mix salvo.</summary>
     public async Task<CatalogDetail> GetCatalogDetailAsync(string jobId, CancellationToken cancellationToken)
     {
-        var job = await FindJobAsync(jobId, cancellationToken) ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+        var job = await FindJobAsync(jobId, cancellationToken) ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         if (job.Status != "done")
         {
-            throw new ApiException(409, "JOB_NOT_READY", "Job is not finished yet");
+            throw new ApiException(StatusCodes.Status409Conflict, "JOB_NOT_READY", "Job is not finished yet");
         }
 
         // When several cifras are done, the most recently updated one is shown.
@@ -305,7 +305,7 @@ public sealed class JobService
     /// <summary>Mix salvo de uma faixa; faixas nunca ajustadas vêm com os padrões do servidor.</summary>
     public async Task<SongStateResponse> GetSongStateAsync(string jobId, CancellationToken cancellationToken)
     {
-        var job = await FindJobAsync(jobId, cancellationToken) ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+        var job = await FindJobAsync(jobId, cancellationToken) ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         return await ToSongStateAsync(job, cancellationToken);
     }
 
@@ -316,10 +316,10 @@ public sealed class JobService
     public async Task<SongStateResponse> SaveSongStateAsync(string jobId, SongStateRequest request, CancellationToken cancellationToken)
     {
         var job = await _db.Jobs.FindAsync(new object[] { jobId }, cancellationToken)
-                  ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+                  ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
         if (job.Status != "done")
         {
-            throw new ApiException(409, "JOB_NOT_READY", "Job is not finished yet");
+            throw new ApiException(StatusCodes.Status409Conflict, "JOB_NOT_READY", "Job is not finished yet");
         }
 
         if (request is null)
@@ -428,7 +428,7 @@ public sealed class JobService
     {
         if (job.Status != "done")
         {
-            throw new ApiException(409, "JOB_NOT_READY", "Job is not finished yet");
+            throw new ApiException(StatusCodes.Status409Conflict, "JOB_NOT_READY", "Job is not finished yet");
         }
 
         var stems = _storage.ListStems(job.Id);
@@ -446,7 +446,7 @@ public sealed class JobService
     public async Task DeleteJobAsync(string jobId, CancellationToken cancellationToken)
     {
         var job = await _db.Jobs.FindAsync(new object[] { jobId }, cancellationToken)
-                  ?? throw new ApiException(404, "JOB_NOT_FOUND", "Job not found");
+                  ?? throw new ApiException(StatusCodes.Status404NotFound, "JOB_NOT_FOUND", "Job not found");
 
         // The queue is cancelled first so no worker writes into the job while its rows and files
         // are removed.
@@ -511,7 +511,7 @@ public sealed class JobService
         // Blank content is rejected here without starting the Python worker.
         if (string.IsNullOrWhiteSpace(content))
         {
-            throw new ApiException(400, "INVALID_CIFRA", "No lyric lines found in cifra");
+            throw new ApiException(StatusCodes.Status400BadRequest, "INVALID_CIFRA", "No lyric lines found in cifra");
         }
 
         var temp = _storage.NewTempFile(".txt");
@@ -527,12 +527,12 @@ public sealed class JobService
         catch (PythonWorkerException ex) when (ex.Code == "RUNTIME_NOT_READY")
         {
             File.Delete(temp);
-            throw new ApiException(503, ex.Code, ex.Message);
+            throw new ApiException(StatusCodes.Status503ServiceUnavailable, ex.Code, ex.Message);
         }
         catch (PythonWorkerException ex)
         {
             File.Delete(temp);
-            throw new ApiException(400, "INVALID_CIFRA", ex.Message);
+            throw new ApiException(StatusCodes.Status400BadRequest, "INVALID_CIFRA", ex.Message);
         }
         catch
         {
@@ -572,7 +572,7 @@ public sealed class JobService
             // message shows whole megabytes, e.g. 52428800 shows as 50MB.
             if (total > limit)
             {
-                throw new ApiException(400, "FILE_TOO_LARGE",
+                throw new ApiException(StatusCodes.Status400BadRequest, "FILE_TOO_LARGE",
                     $"File exceeds the {limit / (1024 * 1024)}MB limit");
             }
 
@@ -602,7 +602,7 @@ public sealed class JobService
 
     private static string? Clean(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    private static ApiException InvalidState(string message) => new(400, "INVALID_STATE", message);
+    private static ApiException InvalidState(string message) => new(StatusCodes.Status400BadRequest, "INVALID_STATE", message);
 
     private static StemMix DefaultStemMix(string stem, IReadOnlyCollection<string> emptyStems) =>
         new(Volume: 1.0, Muted: emptyStems.Contains(stem));
