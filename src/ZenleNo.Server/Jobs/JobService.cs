@@ -360,9 +360,6 @@ public sealed class JobService
 
         var stems = _storage.ListStems(job.Id);
         var emptyStems = ParseEmptyStems(job);
-        // BuildMix is called here for its side effects on the saved mix only; its result is
-        // discarded, and a corrupt mix_json is swallowed inside it rather than failing the save.
-        _ = BuildMix(job, stems, emptyStems).Stems;
 
         // Parâmetros por stem ausentes assumem o padrão.
         var merged = new SortedDictionary<string, StemMix>(StringComparer.Ordinal);

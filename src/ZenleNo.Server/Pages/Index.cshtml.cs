@@ -32,7 +32,6 @@ public sealed class IndexModel(JobService jobs, IRuntimeStatusProvider runtime, 
     public async Task<IActionResult> OnGetListAsync(CancellationToken ct)
     {
         // Returns only the list partial, not the whole page.
-        List<JobStatusResponse> jobsList = await jobs.ListJobsAsync(ct);
-        return Partial("_SongList", jobsList);
+        return Partial("_SongList", await jobs.ListJobsAsync(ct));
     }
 }

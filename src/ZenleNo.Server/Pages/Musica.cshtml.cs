@@ -82,12 +82,11 @@ public sealed class MusicaModel(JobService jobs, ValvafenDbContext db, IRuntimeS
 
         // Seeded server-side for first paint — the client polls too, but without this the panel renders empty
         // until its first fetch lands, which is a visible flash on every load.
-        List<CifraJob> cifras = await db.CifraJobs
+        Cifras = await db.CifraJobs
             .AsNoTracking()
             .Where(c => c.JobId == id)
             .OrderByDescending(c => c.CreatedAt)
             .ToListAsync(ct);
-        Cifras = cifras;
 
         // The mixer state is only loaded once the song is done.
         if (IsDone)
@@ -95,7 +94,7 @@ public sealed class MusicaModel(JobService jobs, ValvafenDbContext db, IRuntimeS
 
         // Checks the loaded cifras, so a cifra that finishes after this query will not show lyrics
         // until the next load.
-        if (IsDone && cifras.Any(c => c.Status == "done"))
+        if (IsDone && Cifras.Any(c => c.Status == "done"))
         {
             // The letra needs a finished cifra: it is built from the catalog's LRC and chords.
             CatalogDetail catalog = await jobs.GetCatalogDetailAsync(id, ct);
