@@ -47,8 +47,8 @@ internal static class Program
         System.Environment.CurrentDirectory = configuracao.DiretorioDados;
         RegistrarTratamentoGlobalDeExcecoes();
         // Flags are matched case-insensitively and anywhere in the argument list.
-        var reinicioAtualizacao = args.Any(a => a.Equals("--reinicio-atualizacao", StringComparison.OrdinalIgnoreCase));
-        var segundoPlano = args.Any(a => a.Equals("--segundo-plano", StringComparison.OrdinalIgnoreCase));
+        var reinicioAtualizacao = args.Any(a => a.Equals(AtualizacaoServico.ArgumentoReinicio, StringComparison.OrdinalIgnoreCase));
+        var segundoPlano = args.Any(a => a.Equals(InicioWindowsServico.ArgumentoSegundoPlano, StringComparison.OrdinalIgnoreCase));
 
         var portas = new PortaLocalServico(configuracao.DiretorioDados);
         // Instância única antes de subir o servidor web.
@@ -89,7 +89,7 @@ internal static class Program
             }
         }
 
-        using var runtime = new RuntimeManager(configuracao.DiretorioDados, configuracao.UrlManifesto, null, "1.0.0");
+        using var runtime = new RuntimeManager(configuracao.DiretorioDados, configuracao.UrlManifesto, null, RuntimeManager.VersaoExigida);
         using var atualizacao = new AtualizacaoServico(configuracao.UrlFeed, configuracao.DiretorioDados);
         var options = new ServerOptions
         {

@@ -165,8 +165,8 @@ public sealed class BandejaForm : Form
         // the plain title.
         _icone.Text = status.State switch
         {
-            RuntimeState.Downloading => "VALVAFEN Decompose — " + Textos.Get("Bandeja_IconeBaixando"),
-            RuntimeState.Extracting => "VALVAFEN Decompose — " + Textos.Get("Bandeja_IconeInstalando"),
+            RuntimeState.Downloading => Titulo + " — " + Textos.Get("Bandeja_IconeBaixando"),
+            RuntimeState.Extracting => Titulo + " — " + Textos.Get("Bandeja_IconeInstalando"),
             _ => Titulo,
         };
     });

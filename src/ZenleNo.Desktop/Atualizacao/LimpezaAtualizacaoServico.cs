@@ -55,19 +55,19 @@ public static class LimpezaAtualizacaoServico
                 catch (Exception excecao)
                 {
                     // Pasta em uso: não derruba o início do programa.
-                    LogArquivo.Registrar(excecao, "AutoAtualizacao");
+                    LogArquivo.Registrar(excecao, AtualizacaoServico.Origem);
                 }
             }
 
             if (removidas > 0)
             {
-                LogArquivo.Registrar($"Limpeza das sobras do atualizador: {removidas} extração(ões) órfã(s) removida(s).", "AutoAtualizacao");
+                LogArquivo.Registrar($"Limpeza das sobras do atualizador: {removidas} extração(ões) órfã(s) removida(s).", AtualizacaoServico.Origem);
             }
         }
         catch (Exception excecao)
         {
             // Cleanup runs at startup, so any failure is logged and never stops Iniciar.
-            LogArquivo.Registrar(excecao, "AutoAtualizacao");
+            LogArquivo.Registrar(excecao, AtualizacaoServico.Origem);
         }
     }
 }
