@@ -1,6 +1,6 @@
 namespace ZenleNo.Server.Api;
 
-/// <summary>Resposta de GET /api/health.</summary>
+/// <summary>Resposta de GET /healthz.</summary>
 public sealed record HealthResponse(
     string Status,
     string Server,
